@@ -199,7 +199,8 @@ namespace BootloaderTools
                     {
                         timeout--;
                         ResetDevice();
-                        GuiForm.myForm.textBoxLog.AppendText("timeout #" + timeout + ". \"" + myComPort.ReadExisting() + "\"");
+                        // Mono's ReadExisting waits for ReadTimeout and throws when nothing has arrived.
+                        GuiForm.myForm.textBoxLog.AppendText("timeout #" + timeout + ". \"" + (myComPort.BytesToRead > 0 ? myComPort.ReadExisting() : "") + "\"");
                     }
                 } while (timeout > 0);
                 myComPort.DtrEnable = false;
