@@ -157,6 +157,7 @@ namespace BootloaderTools
             int timeout = 2;
             if (!myComPort.IsOpen) {
                 GuiForm.myForm.textBoxLog.AppendText("Not connected. Please connect.");
+                return (false);
             }
 
             if(!GuiForm.myForm.rts_set) {
@@ -459,9 +460,9 @@ namespace BootloaderTools
                 {
                     GuiForm.myForm.textBoxLog.AppendText(".");
                     // Step is Maximum divided by the frame count, e.g. Maximum 1000 with 6400
-                    // bytes gives 100 frames and a step of 10; integer division gives 0 when there
-                    // are fewer than 64 bytes.
-                    GuiForm.myForm.progressBarFlashProgram.Increment(GuiForm.myForm.progressBarFlashProgram.Maximum / (hex.bufferLength / Bootloader.cBYTES_PER_FRAME));
+                    // bytes gives 100 frames and a step of 10; a shorter last frame counts too, so
+                    // fewer than 64 bytes make one frame.
+                    GuiForm.myForm.progressBarFlashProgram.Increment(GuiForm.myForm.progressBarFlashProgram.Maximum / ((hex.bufferLength + Bootloader.cBYTES_PER_FRAME - 1) / Bootloader.cBYTES_PER_FRAME));
                 }
                 else if (receiveBuffer[0] == Bootloader.cCMD_ANS_FAIL)
                 {
@@ -577,7 +578,7 @@ namespace BootloaderTools
                 else if (this.receiveBuffer[0] == Bootloader.cCMD_FLASH_READ_DATA)
                 {
                     GuiForm.myForm.textBoxLog.AppendText("failed during flash reading.");
-                    return (true);
+                    return (false);
                 }
                 else
                 {

@@ -21,6 +21,7 @@ namespace LoaderDevice
         private static string flashFile;
         private static int address = -1;
         private static int pointer = 0;
+        private static int readable = int.MaxValue;
         private static bool waitingAutobaud = true;
 
         static int Main(string[] args)
@@ -39,6 +40,7 @@ namespace LoaderDevice
                     case "--size": size = int.Parse(value); break;
                     case "--autobaud": autobaud = (byte)value[0]; break;
                     case "--address": address = int.Parse(value); break;
+                    case "--readable": readable = int.Parse(value); break;
                     case "--loader": loader = Version(value); break;
                     case "--firmware": firmware = Version(value); break;
                     default:
@@ -215,6 +217,12 @@ namespace LoaderDevice
                     break;
                 case 0x23:
                     int count = Math.Min(frame[data], flash.Length - pointer);
+                    if (pointer + count > readable)
+                    {
+                        // Read-protected flash: the plain command code, meaning failure.
+                        answer[answerLength++] = 0x23;
+                        break;
+                    }
                     answer[answerLength++] = 0xA3;
                     Array.Copy(flash, pointer, answer, answerLength, count);
                     answerLength += count;

@@ -125,6 +125,13 @@ namespace Cluster_Helper_Diag_Tool_V2.Tests
             byte[] bytes = new byte[read.bufferLength];
             Array.Copy(read.buffer, bytes, read.bufferLength);
             Assert.Equal(flash, bytes);
+
+            // A device that refuses a read (plain command code) gives no flash to save.
+            myDevice.Kill();
+            myDevice.WaitForExit();
+            StartDevice("--readable 128");
+            Assert.Null(myForm.RunReadFlash());
+            Assert.Contains("failed during flash reading.", myForm.textBoxLog.Text);
         }
 
         [Fact]
@@ -141,6 +148,10 @@ namespace Cluster_Helper_Diag_Tool_V2.Tests
             Assert.False(myForm.RunUpdate());
             Assert.EndsWith("DL File error.\r\n", myForm.textBoxLog.Text);
             Assert.False(myForm.myBootloader.ComPortConnected());
+
+            myForm.rts_set = true;
+            Assert.False(myForm.myBootloader.UploadFlash());
+            Assert.EndsWith("Not connected. Please connect.", myForm.textBoxLog.Text);
         }
 
         [Fact]
