@@ -160,7 +160,7 @@ namespace BootloaderTools
                 return (false);
             }
 
-            if(!GuiForm.myForm.rts_set) {
+            if(!GuiForm.myForm.dlFileLoaded) {
                 timeout = 0;
                 GuiForm.myForm.textBoxLog.AppendText("\r\nDL File error.");
             }

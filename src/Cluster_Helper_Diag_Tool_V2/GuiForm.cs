@@ -15,7 +15,7 @@ namespace Cluster_Helper_Diag_Tool_V2 {
         /// <summary>
         /// Whether the DL file loaded; UploadFlash refuses to start without it.
         /// </summary>
-        public bool rts_set = false;
+        public bool dlFileLoaded = false;
         public bool rts_enable = true;
         internal Bootloader myBootloader;
         internal HexFile myHexFile;
@@ -30,8 +30,8 @@ namespace Cluster_Helper_Diag_Tool_V2 {
                 comboBoxPort.SelectedIndex = 0;
             }
 
-            rts_set = myHexFile.Load(Properties.Resources.raidercrusader);
-            if (rts_set) {
+            dlFileLoaded = myHexFile.Load(Properties.Resources.raidercrusader);
+            if (dlFileLoaded) {
                 textBoxLog.AppendText("DL File loaded, " + (myHexFile.bufferLength - myHexFile.hexStartSegmentAddress) + " bytes from 0x" + myHexFile.hexStartSegmentAddress.ToString("X") + ".\r\n");
             }
             else {

@@ -60,7 +60,7 @@ namespace Cluster_Helper_Diag_Tool_V2.Tests
         [Fact]
         public void StartLoadsTheEmbeddedDlFile()
         {
-            Assert.True(myForm.rts_set);
+            Assert.True(myForm.dlFileLoaded);
             Assert.Equal(0x1000, myForm.myHexFile.hexStartSegmentAddress);
             Assert.Equal(0x1100, myForm.myHexFile.bufferLength);
             Assert.Equal(0xAB, myForm.myHexFile.buffer[0x10AB]);
@@ -144,12 +144,12 @@ namespace Cluster_Helper_Diag_Tool_V2.Tests
             Assert.DoesNotContain("Reading Loader version", myForm.textBoxLog.Text);
 
             myForm.checkBoxRts.Checked = true;
-            myForm.rts_set = false;
+            myForm.dlFileLoaded = false;
             Assert.False(myForm.RunUpdate());
             Assert.EndsWith("DL File error.\r\n", myForm.textBoxLog.Text);
             Assert.False(myForm.myBootloader.ComPortConnected());
 
-            myForm.rts_set = true;
+            myForm.dlFileLoaded = true;
             Assert.False(myForm.myBootloader.UploadFlash());
             Assert.EndsWith("Not connected. Please connect.", myForm.textBoxLog.Text);
         }
