@@ -525,27 +525,27 @@ namespace BootloaderTools
         public bool FlashRead(HexFileTools.HexFile hex) {
             GuiForm.myForm.textBoxLog.AppendText("\r\nReading flash memory... ");
 
-            int retVal = 0;
-            int workValue, workValue2;
+            int sendBufferLocation = 0;
+            int receiveLength, i;
             int bufferloc = 0;
 
             do
             {
-                retVal = 0;
-                this.sendBuffer[retVal++] = Bootloader.cCMD_FLASH_READ_DATA;
-                this.sendBuffer[retVal++] = cBYTES_PER_FRAME;
-                this.sendBufferLength = retVal;
+                sendBufferLocation = 0;
+                this.sendBuffer[sendBufferLocation++] = Bootloader.cCMD_FLASH_READ_DATA;
+                this.sendBuffer[sendBufferLocation++] = cBYTES_PER_FRAME;
+                this.sendBufferLength = sendBufferLocation;
                 SendFrame();
 
-                workValue = ReceiveFrame();
+                receiveLength = ReceiveFrame();
 
-                if (workValue == -2)
+                if (receiveLength == -2)
                 {
                     GuiForm.myForm.textBoxLog.AppendText("CRC error during flash reading.");
                     return (false);
                 }
 
-                if (workValue == -1)
+                if (receiveLength == -1)
                 {
                     GuiForm.myForm.textBoxLog.AppendText("timeout during flash reading.");
                     return (false);
@@ -554,16 +554,16 @@ namespace BootloaderTools
                 if (receiveBuffer[0] == (Bootloader.cCMD_FLASH_READ_DATA + 0x80))
                 {
                     GuiForm.myForm.textBoxLog.AppendText(".");
-                    GuiForm.myForm.progressBarFlashProgram.Increment((bufferloc * 1000) / 393216);
+                    GuiForm.myForm.progressBarFlashProgram.Increment((bufferloc * 1000) / hex.cBUFFERSIZE);
 
-                    if (workValue > 1)
+                    if (receiveLength > 1)
                     {
-                        // copy data if retval more than 1
-                        for (workValue2 = 1; workValue2 < workValue; workValue2++)
+                        // copy data if the reply holds more than the status byte
+                        for (i = 1; i < receiveLength; i++)
                         {
                             // The payload starts after the status byte, so index 1 in the reply
                             // becomes the next byte in the buffer.
-                            hex.buffer[bufferloc++] = this.receiveBuffer[workValue2];
+                            hex.buffer[bufferloc++] = this.receiveBuffer[i];
                         }
                     }
                     else
