@@ -421,7 +421,7 @@ namespace BootloaderTools
         /// </summary>
         public bool FlashWrite(HexFileTools.HexFile hex) {
             GuiForm.myForm.textBoxLog.AppendText("\r\nUpdating Cluster Helper... ");
-            bool flagKeepSending = false;
+            bool flagLastFrame = false;
             int retVal = 0;
             int tempAddress = hex.hexStartSegmentAddress;
             do
@@ -435,7 +435,7 @@ namespace BootloaderTools
                     this.sendBuffer[retVal++] = hex.buffer[tempAddress++];
                     if (tempAddress >= hex.bufferLength)
                     {
-                        flagKeepSending = true;
+                        flagLastFrame = true;
                         break;
                     }
                 }
@@ -476,7 +476,7 @@ namespace BootloaderTools
                     return (false);
                 }
 
-            } while (!flagKeepSending);
+            } while (!flagLastFrame);
 
             // A write command with no data marks the end of programming.
             this.sendBuffer[0] = Bootloader.cCMD_FLASH_WRITE_DATA;
