@@ -191,7 +191,7 @@ namespace BootloaderTools
                         // ReadLine now returns only once the whole identifier has arrived, or
                         // throws TimeoutException after the 2 s ReadTimeout.
                         myComPort.NewLine = System.Text.Encoding.ASCII.GetString(bootloaderIdentifier);
-                        string rx = myComPort.ReadLine();
+                        myComPort.ReadLine();
                         // Ending the loop here on success; only the timeout path counts down.
                         timeout = 0;
                         statusConnected = true;
@@ -307,8 +307,8 @@ namespace BootloaderTools
 
             if (receiveBuffer[0] == Bootloader.cCMD_ANS_SUCCESS)
             {
-                this.versionBootloaderMajor = (int)(this.receiveBuffer[1]);
-                this.versionBootloaderMinor = (int)(this.receiveBuffer[2]);
+                this.versionBootloaderMajor = this.receiveBuffer[1];
+                this.versionBootloaderMinor = this.receiveBuffer[2];
                 GuiForm.myForm.textBoxLog.AppendText("done.");
                 return (true);
             }
@@ -348,8 +348,8 @@ namespace BootloaderTools
             if (receiveBuffer[0] == Bootloader.cCMD_READ_VERSION_FIRMWARE + 0x80) 
             {
                 GuiForm.myForm.textBoxLog.AppendText("done.");
-                this.versionFirmwareTargetMajor = (int)(this.receiveBuffer[1]);
-                this.versionFirmwareTargetMinor = (int)(this.receiveBuffer[2]);
+                this.versionFirmwareTargetMajor = this.receiveBuffer[1];
+                this.versionFirmwareTargetMinor = this.receiveBuffer[2];
                 return (true);
             }
             else if (receiveBuffer[0] == Bootloader.cCMD_READ_VERSION_FIRMWARE)
